@@ -1,0 +1,66 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Diagnostics;
+
+namespace TalnoRix
+{
+    /// <summary>
+    /// UninstallSuccessWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class UninstallSuccessWindow : Window
+    {
+        public UninstallSuccessWindow()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Errors from opening the browser are swallowed so the window stays usable.
+        /// </summary>
+        private void zkds_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                Process.Start("http://www.product-site.example/static/zkds.html");
+
+            }
+            catch (Exception ex)
+            {
+                string test = ex.Message;
+            }
+        }
+
+        private void fmdsjz_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                Process.Start("http://www.product-site.example/static/fmds.html");
+
+            }
+            catch (Exception ex)
+            {
+                string test = ex.Message;
+            }
+        }
+
+        private void fmdsjd_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            try
+            {
+                Process.Start("http://www.product-site.example/static/fmdsJd.html");
+
+            }
+            catch (Exception ex)
+            {
+                string test = ex.Message;
+            }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalnoRix.api.bean
+{
+    class Result4ReturnString
+    {
+        public string str { get; set; }
+    }
+
+}
