@@ -1,6 +1,4 @@
-using HWCommonTool4ZK.tool;
 using HWHTTPClient.bean;
-using HWHTTPClient.core.http;
 using log4net;
 using log4net.Config;
 using Newtonsoft.Json;
