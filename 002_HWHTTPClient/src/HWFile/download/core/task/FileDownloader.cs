@@ -175,9 +175,9 @@ namespace HWFile.download.core.task
             }
             else
             {
-                // The path is split on a backslash. GetFullPath above has made it absolute, so a
-                // separator is present.
-                int last = localPath2SaveFile.LastIndexOf("\\");
+                // The path is split on the platform's separator. GetFullPath above has made it
+                // absolute, so a separator is present.
+                int last = localPath2SaveFile.LastIndexOf(Path.DirectorySeparatorChar);
                 string dir = localPath2SaveFile.Substring(0, last);
                 if (!Directory.Exists(dir))
                 {
@@ -213,6 +213,11 @@ namespace HWFile.download.core.task
             if (disableRangeSetting)
             {
                 log.Info("禁用断点下载支持（不设置range头）");
+            }
+            else if (hasReceivedContentLength > 0)
+            {
+                // Only the bytes missing from the partial file are asked for.
+                req.AddRange(hasReceivedContentLength);
             }
             var response = req.GetResponse();
             var contentLength = response.ContentLength;
