@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.IO;
+using HWCommonTool.IniTool;
 
 namespace TalnoRix
 {
