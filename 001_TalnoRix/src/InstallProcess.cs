@@ -894,7 +894,7 @@ namespace TalnoRix
                 string args = "uninstall " + iProductId.ToString();
                 string workingDic = commDataPath;
 
-                CreateShortCut(uninstallLinkPath, @"C:\ProgramData\GaltaRiaSoft\install\卸载.ico", uninstallExePath, args, workingDic);
+                CreateShortCut(uninstallLinkPath, Path.Combine(commDataPath, "卸载.ico"), uninstallExePath, args, workingDic);
             }
             catch (Exception ex)
             {
