@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -16,11 +17,16 @@ namespace Tests
 
         static VersionServerHost()
         {
-            AddPackage(1, "1.0.0", 1000);
-            AddPackage(1, "2.0.0", 300000);
+            AddPackage(1, "1.0.0", RandomBytes(1000));
+            AddPackage(1, "2.0.0", RandomBytes(300000));
+            AddPackage(2, "3.0.5", Zip("HWBuildingMaster4JZ.exe"));
+            AddPackage(3, "2.1.0", Zip("HWBuildingMaster4JD.exe"));
+            AddPackage(3, "0.9.0", Zip("HWBuildingMaster4JD.exe"), "20x6");
             int port = TestHttpServer.FreePort();
             Server = "127.0.0.1:" + port;
-            new Thread(() => VersionServer.Program.Main(new[] { port.ToString(), Packages })) { IsBackground = true }.Start();
+            // Read here: the server's thread would wait for this constructor to read the field.
+            string[] args = { port.ToString(), Packages };
+            new Thread(() => VersionServer.Program.Main(args)) { IsBackground = true }.Start();
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -45,14 +51,33 @@ namespace Tests
             return "http://" + Server + "/files/" + productId + "/" + version + ".zip";
         }
 
-        private static void AddPackage(int productId, string version, int size)
+        private static byte[] RandomBytes(int size)
         {
-            Directory.CreateDirectory(Path.Combine(Packages, productId.ToString()));
             byte[] data = new byte[size];
             new Random(size).NextBytes(data);
+            return data;
+        }
+
+        /// <summary>
+        /// A zip holding one file, whose text is its name.
+        /// </summary>
+        private static byte[] Zip(string entryName)
+        {
+            MemoryStream memory = new MemoryStream();
+            using (ZipArchive zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+            using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entryName).Open()))
+            {
+                writer.Write(entryName);
+            }
+            return memory.ToArray();
+        }
+
+        private static void AddPackage(int productId, string version, byte[] data, string lowestRevitVersion = "2016")
+        {
+            Directory.CreateDirectory(Path.Combine(Packages, productId.ToString()));
             File.WriteAllBytes(PackagePath(productId, version), data);
             File.WriteAllText(Path.ChangeExtension(PackagePath(productId, version), ".json"),
-                "{\"title\":\"V" + version + "\",\"content\":\"notes\",\"lowestRevitVersion2Support\":\"2016\",\"highestRevitVersion2Support\":\"2020\",\"winPlatform2Support\":\"64\"}");
+                "{\"title\":\"V" + version + "\",\"content\":\"notes\",\"lowestRevitVersion2Support\":\"" + lowestRevitVersion + "\",\"highestRevitVersion2Support\":\"2020\",\"winPlatform2Support\":\"64\"}");
         }
     }
 
