@@ -25,21 +25,32 @@ namespace Tests
         }
 
         [Fact]
-        public async Task DownloadsOncePerUrlWithProgressUpToTheSizeAndChecksTheHash()
+        public async Task DownloadsOncePerUrlAndChecksTheHash()
         {
             FileBasicInfo file = Package(VersionServerHost.FileUrl(1, "2.0.0"));
             string localPath = LocalPath();
-            List<long> sizes = new List<long>();
-            var progress = new SyncProgress<FileDownResult>(r => sizes.Add(r.fileSize4HasDownloaded));
 
-            Task<bool> first = HWFileDownloadClient.getInstance().DownAsync(file, localPath, progress, CancellationToken.None);
+            Task<bool> first = HWFileDownloadClient.getInstance().DownAsync(file, localPath, null, CancellationToken.None);
             Task<bool> second = HWFileDownloadClient.getInstance().DownAsync(Package(" " + file.FileUrl + " "), LocalPath(), null, CancellationToken.None);
 
             Assert.Same(first, second);
             Assert.True(await first);
-            Assert.Equal(file.FileSize, sizes.Last());
-            Assert.Equal(sizes.OrderBy(s => s), sizes);
             Assert.Equal(file.FileHash, QETag.calcETag(localPath));
+        }
+
+        [Fact]
+        public async Task EachReportKeepsTheSizeOfItsMomentAndOnlyTheLastIsTheFileSize()
+        {
+            FileBasicInfo file = Package(VersionServerHost.FileUrl(1, "2.0.0"));
+            List<FileDownResult> reports = new List<FileDownResult>();
+
+            Assert.True(await HWFileDownloadClient.getInstance().DownAsync(file, LocalPath(), new SyncProgress<FileDownResult>(reports.Add), CancellationToken.None));
+
+            List<long> sizes = reports.Select(r => r.fileSize4HasDownloaded).ToList();
+            Assert.True(sizes.Count > 2);
+            Assert.Equal(sizes.Distinct().OrderBy(s => s), sizes);
+            Assert.Equal(file.FileSize, sizes.Last());
+            Assert.All(sizes.Take(sizes.Count - 1), s => Assert.True(s < file.FileSize));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace HWFile.download.core.task
 {
     /// <summary>
     /// Downloads one file to a local path. It resumes by appending, verifies the hash, retries, and
-    /// reports through one reused FileDownResult.
+    /// reports each moment through a FileDownResult of its own.
     /// </summary>
     class FileDownloader
     {
@@ -114,6 +114,21 @@ namespace HWFile.download.core.task
         }
     }
 
+    /// <summary>
+    /// A copy of the result's values now: a handler that runs later, such as Progress&lt;T&gt;'s,
+    /// must not read values changed after the report.
+    /// </summary>
+    private static FileDownResult Snapshot(FileDownResult fileDownResult)
+    {
+        return new FileDownResult
+        {
+            fileBasicInfo = fileDownResult.fileBasicInfo,
+            fileSize4HasDownloaded = fileDownResult.fileSize4HasDownloaded,
+            FileLocalPath2Saved = fileDownResult.FileLocalPath2Saved,
+            fileDownError = fileDownResult.fileDownError
+        };
+    }
+
     /*
      * 下载文件
      * 
@@ -154,7 +169,7 @@ namespace HWFile.download.core.task
                         fileDownResult.fileSize4HasDownloaded = fileBasicInfo.FileSize;
                         if (progress != null)
                         {
-                            progress.Report(fileDownResult);
+                            progress.Report(Snapshot(fileDownResult));
                         }
                         isFinishDown = true;
                         return isFinishDown;
@@ -237,7 +252,7 @@ namespace HWFile.download.core.task
                 	fileDownResult.fileSize4HasDownloaded = hasReceivedContentLength;
                 	if (progress != null)
                 	{
-                    	progress.Report(fileDownResult);
+                    	progress.Report(Snapshot(fileDownResult));
                 	}
 				}
                 // Cancellation is checked once per 10240-byte buffer, after the write, so data
@@ -262,7 +277,7 @@ namespace HWFile.download.core.task
 
                 if (progress != null)
                 {
-                    progress.Report(fileDownResult);
+                    progress.Report(Snapshot(fileDownResult));
                 }
                 isFinishDown = true;
                 return isFinishDown;
@@ -287,7 +302,7 @@ namespace HWFile.download.core.task
                     fileDownError.exception = exception;	
 		
                     fileDownResult.fileDownError = fileDownError;
-                    progress.Report(fileDownResult);
+                    progress.Report(Snapshot(fileDownResult));
                 }
 				isFinishDown = false;
                 return isFinishDown;
@@ -305,7 +320,7 @@ namespace HWFile.download.core.task
                 Exception exception = new Exception("用户取消了下载，结束下载程序。");
                 fileDownError.exception = exception;
                 fileDownResult.fileDownError = fileDownError;
-                progress.Report(fileDownResult);
+                progress.Report(Snapshot(fileDownResult));
             }
             log.Info("您取消了下载！");
             // Returning true stops DownWithRery from retrying after a cancel.
@@ -335,7 +350,7 @@ namespace HWFile.download.core.task
                     fileDownError.message = "下载失败";
                     fileDownError.exception = webException;
                     fileDownResult.fileDownError = fileDownError;
-                    progress.Report(fileDownResult);
+                    progress.Report(Snapshot(fileDownResult));
                 }
             log.Error("重试结束，下载过程发生异常：", webException);
                 isFinishDown = true;
@@ -369,7 +384,7 @@ namespace HWFile.download.core.task
                     fileDownError.message = "下载失败";
                     fileDownError.exception = socketException;
                     fileDownResult.fileDownError = fileDownError;
-                    progress.Report(fileDownResult);
+                    progress.Report(Snapshot(fileDownResult));
                 }
 
                 log.Error("下载过程发生异常:", socketException);
@@ -392,7 +407,7 @@ namespace HWFile.download.core.task
                 fileDownError.message = "下载失败";
                 fileDownError.exception = e;
                 fileDownResult.fileDownError = fileDownError;
-                progress.Report(fileDownResult);
+                progress.Report(Snapshot(fileDownResult));
             }
             if (stream != null)
             {
