@@ -14,13 +14,19 @@ namespace TalnoRix
     /// </summary>
     public class Program
     {
-        public static int _mainInstallProductId = 1;
         public static bool _bUserDefineInstall = false;
         /// <summary>
-        /// The offline edition sets this and embeds resource/BuildMaster(AEC).zip and
-        /// resource/BuildMaster(MEP).zip.
+        /// The offline edition, built with -p:OfflineInstall=true, sets this, installs product 2
+        /// first and embeds the packages put in 001_TalnoRix/resource as BuildMaster(AEC).zip and
+        /// BuildMaster(MEP).zip.
         /// </summary>
+#if OFFLINE_INSTALL
+        public static bool _bOfflineInstall = true;
+        public static int _mainInstallProductId = 2;
+#else
         public static bool _bOfflineInstall = false;
+        public static int _mainInstallProductId = 1;
+#endif
         public static bool _bContainOtherProduct = true;
         public static string _loginUserId = "";
         //空 ==> 最新版本
