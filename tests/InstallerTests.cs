@@ -151,13 +151,8 @@ namespace Tests
         public void TheOldVersionsAreTheRootsThatTheManifestsOfEachRevitYearName()
         {
             string root = Path.Combine(TempDir(), "族库大师V1.2");
-            string addInId = InstallProcess.ValidProductInfo[1].Item2;
-            foreach (string year in new[] { "2019", "2020" })
-            {
-                File.WriteAllText(Path.Combine(Addins, year, "HWFamilyLibMaster.addin"),
-                    "<RevitAddIns><AddIn Type=\"Application\"><Assembly>" + Path.Combine(root, year, "HWFamilyLibMaster.dll") +
-                    "</Assembly><AddInId>" + addInId.ToUpper() + "</AddInId></AddIn></RevitAddIns>");
-            }
+            WriteManifest("2019", root);
+            WriteManifest("2020", root);
             File.WriteAllText(Path.Combine(Addins, "2020", "Other.addin"), "<RevitAddIns><AddIn><Assembly>/x/Other.dll</Assembly><AddInId>other</AddInId></AddIn></RevitAddIns>");
             Directory.CreateDirectory(root);
             IniTool.WritePrivateProfileString("VersionInfo", "BigVersion", "1.2.9", Path.Combine(root, "version.ini"));
@@ -172,10 +167,44 @@ namespace Tests
             File.Delete(Path.Combine(root, "version.ini"));
             Assert.Equal("1.2.8", InstallProcess.GetProductVersion(1, root));
             Assert.Equal(Path.Combine(root, "2031"), InstallProcess.GetRootPathFromEntryDllPath(Path.Combine(root, "2031", "HWFamilyLibMaster.dll")));
+            DeleteManifests();
+        }
+
+        /// <summary>
+        /// Product 1's manifest for a Revit year, naming its entry dll under root.
+        /// </summary>
+        private static void WriteManifest(string year, string root)
+        {
+            File.WriteAllText(Path.Combine(Addins, year, "HWFamilyLibMaster.addin"),
+                "<RevitAddIns><AddIn Type=\"Application\"><Assembly>" + Path.Combine(root, year, "HWFamilyLibMaster.dll") +
+                "</Assembly><AddInId>" + InstallProcess.ValidProductInfo[1].Item2.ToUpper() + "</AddInId></AddIn></RevitAddIns>");
+        }
+
+        private static void DeleteManifests()
+        {
             foreach (string addin in Directory.GetFiles(Addins, "*.addin", SearchOption.AllDirectories))
             {
                 File.Delete(addin);
             }
+        }
+
+        [Fact]
+        public void AnUpdateReplacesTheVersionThatTheManifestsNameBeforeInstallIniWithTheServersNewest()
+        {
+            IniTool.WritePrivateProfileString("Product1", "ProductName", "族库大师", InstallIni);
+            IniTool.WritePrivateProfileString("Product1", "InstallLocation", Path.Combine(TempDir(), "族库大师V1.0"), InstallIni);
+            IniTool.WritePrivateProfileString("Product1", "ProductVersion", "1.0.0", InstallIni);
+            string root = Path.Combine(TempDir(), "族库大师V1.2");
+            WriteManifest("2020", root);
+
+            List<OldVersionInfo> oldVersions = new List<OldVersionInfo>();
+            NewVersionInfo newVersion = new NewVersionInfo();
+            Assert.True(InstallProcess.PreparInstallInfo(1, "", oldVersions, newVersion, true));
+            OldVersionInfo old = Assert.Single(oldVersions);
+            Assert.Equal(Tuple.Create(root, "1.2.8"), Tuple.Create(old._rootPath, old._versionName));
+            Assert.Equal("2.0.0", newVersion._versionName);
+            DeleteManifests();
+            File.Delete(InstallIni);
         }
 
         [Fact]
