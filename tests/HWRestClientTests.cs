@@ -83,6 +83,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AnHttpsAddressIsNeverSentAsPlainHttp()
+        {
+            int calls = 0;
+            using (TestHttpServer server = new TestHttpServer((request, response) => Json(response, "" + Interlocked.Increment(ref calls))))
+            {
+                Assert.Null(HWRestClient.getInstance().ExecuteGet4Json<Reply>("https://" + server.Host, "/x", new NetParam { requestRetryTimes = 0 }));
+                Assert.Equal(0, calls);
+            }
+        }
+
+        [Fact]
         public void AMissingOrAnExtraPlaceholderThrows()
         {
             var client = HWRestClient.getInstance();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -223,6 +224,9 @@ namespace HWHTTPClient.core.rest
         //处理字符串
         private static string handlerServerDomainName(string serverDomainName)
         {
+            // The scheme stays in the result (http when none is given), so an https host is never
+            // asked over http.
+            string scheme = serverDomainName.StartsWith("https://", true, null) ? "https://" : "http://";
             serverDomainName = serverDomainName.StartsWith("http://", true, null) ? serverDomainName.Substring(7) : serverDomainName;
             serverDomainName = serverDomainName.StartsWith("https://", true, null) ? serverDomainName.Substring(8) : serverDomainName;
             serverDomainName = serverDomainName.EndsWith("/") ? serverDomainName.Substring(0, serverDomainName.Length - 1) : serverDomainName;
@@ -241,7 +245,7 @@ namespace HWHTTPClient.core.rest
                     sb.Append(domainArray[i]);
                 }
             }
-            return sb.ToString();
+            return scheme + sb.ToString();
 
 
         }
@@ -249,7 +253,7 @@ namespace HWHTTPClient.core.rest
         //每个域名（或者URL）都创建一个单实例的RestClient
         //ip:port
         static readonly object locker = new object();
-        private static Dictionary<string, RestClient> restClientMap = new Dictionary<string, RestClient>();
+        private static ConcurrentDictionary<string, RestClient> restClientMap = new ConcurrentDictionary<string, RestClient>();
         private static RestClient getSingletonRestClient(string serverDomainName)
         {
             RestClient restClient = null;
@@ -261,26 +265,24 @@ namespace HWHTTPClient.core.rest
             // threads from creating clients for the same key.
             if (!restClientMap.ContainsKey(serverDomainName))
             {
-                Monitor.Enter(locker);
-
-                if (!restClientMap.ContainsKey(serverDomainName))
+                lock (locker)
                 {
-                    //该域名（或者URL）第一次使用，需要构建RestClient实例
-                    string fullDomain = "http://" + serverDomainName;
-                    // The scheme was stripped during normalisation, so the client always uses
-                    // http.
-                    restClient = new RestClient(fullDomain);
+                    if (!restClientMap.ContainsKey(serverDomainName))
+                    {
+                        //该域名（或者URL）第一次使用，需要构建RestClient实例
+                        string fullDomain = serverDomainName;
+                        restClient = new RestClient(fullDomain);
 
-                    //设置cookie存储对象
-                    restClient.CookieContainer = new CookieContainer();//线程不安全，如果是Web应用的话，这个地方是要加关键字的
+                        //设置cookie存储对象
+                        restClient.CookieContainer = new CookieContainer();//线程不安全，如果是Web应用的话，这个地方是要加关键字的
 
-                    //设置用户代理
-                    restClient.UserAgent = "hwclient";
+                        //设置用户代理
+                        restClient.UserAgent = "hwclient";
 
-                    //不在这个处设置超时时间，在调用的时候设置
-                    restClientMap[serverDomainName] = restClient;
+                        //不在这个处设置超时时间，在调用的时候设置
+                        restClientMap[serverDomainName] = restClient;
+                    }
                 }
-                Monitor.Exit(locker);
             }
 
             restClient = restClientMap[serverDomainName];
