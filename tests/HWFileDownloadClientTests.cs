@@ -4,6 +4,7 @@ using HWHTTPClient.common;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -68,6 +69,42 @@ namespace Tests
             Assert.All(errors, Assert.Null);
             Assert.InRange(sizes.First(), 100001, 100000 + 10240);
             Assert.Equal(file.FileHash, QETag.calcETag(localPath));
+
+            // A server that ignores the range sends the whole file, which replaces the partial one.
+            int calls = 0;
+            using (TestHttpServer server = new TestHttpServer((request, response) => { Interlocked.Increment(ref calls); return File.ReadAllBytes(VersionServerHost.PackagePath(1, "2.0.0")); }))
+            {
+                File.WriteAllBytes(localPath, File.ReadAllBytes(VersionServerHost.PackagePath(1, "2.0.0")).Take(100000).ToArray());
+                errors.Clear();
+
+                Assert.True(await HWFileDownloadClient.getInstance().DownAsync(Package("http://" + server.Host + "/2.0.0.zip"), localPath, new SyncProgress<FileDownResult>(r => errors.Add(r.fileDownError)), CancellationToken.None));
+
+                Assert.Equal(1, calls);
+                Assert.All(errors, Assert.Null);
+                Assert.Equal(file.FileHash, QETag.calcETag(localPath));
+            }
+        }
+
+        [Fact]
+        public async Task ACompressedBodyIsSavedDecompressed()
+        {
+            byte[] package = File.ReadAllBytes(VersionServerHost.PackagePath(1, "2.0.0"));
+            using (TestHttpServer server = new TestHttpServer((request, response) =>
+            {
+                MemoryStream gzip = new MemoryStream();
+                using (GZipStream zip = new GZipStream(gzip, CompressionMode.Compress))
+                {
+                    zip.Write(package, 0, package.Length);
+                }
+                response.AddHeader("Content-Encoding", "gzip");
+                return gzip.ToArray();
+            }))
+            {
+                string localPath = LocalPath();
+
+                Assert.True(await HWFileDownloadClient.getInstance().DownAsync(Package("http://" + server.Host + "/2.0.0.zip"), localPath, null, CancellationToken.None));
+                Assert.Equal(QETag.calcETag(VersionServerHost.PackagePath(1, "2.0.0")), QETag.calcETag(localPath));
+            }
         }
 
         [Fact]

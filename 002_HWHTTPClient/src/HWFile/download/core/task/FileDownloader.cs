@@ -220,6 +220,7 @@ namespace HWFile.download.core.task
             hasReceivedContentLength = fs.Length;
             var req = (HttpWebRequest)WebRequest.Create(fileBasicInfo.FileUrl);
 			req.Headers.Add("Accept-Encoding", "gzip, deflate");
+			req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 			req.Accept = "*/*";
 			req.UserAgent = "hwclient";
             req.Timeout = timeout4Reqeust;
@@ -235,6 +236,14 @@ namespace HWFile.download.core.task
                 req.AddRange(hasReceivedContentLength);
             }
             var response = req.GetResponse();
+            if (hasReceivedContentLength > 0 && ((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+            {
+                // Without a range, or when the server ignores it, the whole file comes and replaces
+                // the bytes on disk.
+                fs.Close();
+                fs = new FileStream(localPath2SaveFile, FileMode.Create);
+                hasReceivedContentLength = 0;
+            }
             var contentLength = response.ContentLength;
 			log.Info(fileBasicInfo.Filename + "文件的下载响应的内容长度头的取值为：" + contentLength);
             stream = response.GetResponseStream();
@@ -362,7 +371,9 @@ namespace HWFile.download.core.task
                 return isFinishDown;
             }
         }
-        catch (SocketException socketException)
+        // A connection dropped while the body is read surfaces as an IOException and is retried
+        // like a socket error.
+        catch (Exception socketException) when (socketException is SocketException || (socketException is IOException && stream != null))
         {
             if (stream != null)
             {
