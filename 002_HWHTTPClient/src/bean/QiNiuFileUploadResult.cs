@@ -3,7 +3,7 @@ using Qiniu.RPC;
 namespace HWHTTPClient.bean
 {
     /// <summary>
-    /// One mutable instance is reused for every report of a single upload.
+    /// An upload's state, as each progress report hands it.
     /// </summary>
     public class QiNiuFileUploadResult
     {

@@ -12,8 +12,8 @@ using System.Net.Sockets;
 namespace HWHTTPClient.core.upload
 {
     /// <summary>
-    /// Uploads a local file in resumable blocks through the Qiniu SDK and reports through one
-    /// reused QiNiuFileUploadResult.
+    /// Uploads a local file in resumable blocks through the Qiniu SDK and reports each moment
+    /// through a QiNiuFileUploadResult of its own.
     /// </summary>
     class FileUploader
     {
@@ -52,7 +52,7 @@ namespace HWHTTPClient.core.upload
                     fileUploadResult.message = "文件" + fname + "上传中...进度：" + p * 100 + "%";
                     if (progress != null)
                     {
-                        progress.Report(fileUploadResult);
+                        progress.Report(Snapshot(fileUploadResult));
                     }
                     // This throws OperationCanceledException from inside the SDK's progress
                     // callback. Nothing in this method catches it.
@@ -75,7 +75,7 @@ namespace HWHTTPClient.core.upload
                     }
                     if (progress != null)
                     {
-                        progress.Report(fileUploadResult);
+                        progress.Report(Snapshot(fileUploadResult));
                     }
                 });
 
@@ -105,12 +105,19 @@ namespace HWHTTPClient.core.upload
                 fileUploadResult.message = "网络错误，请检查你的网络！";
                 if (progress != null)
                 {
-                    progress.Report(fileUploadResult);
+                    progress.Report(Snapshot(fileUploadResult));
                 }
                 return;
             }
 
             ru.PutFile(upToken, fname, key);
+        }
+        /// <summary>
+        /// A copy of the result's values now, for a handler that runs later (Progress&lt;T&gt;'s).
+        /// </summary>
+        private static QiNiuFileUploadResult Snapshot(QiNiuFileUploadResult r)
+        {
+            return new QiNiuFileUploadResult { callRet = r.callRet, progress = r.progress, key = r.key, filename = r.filename, isFinished = r.isFinished, message = r.message };
         }
         static void showNotifyErr(Object sender, PutNotifyErrorEvent e)
         {
