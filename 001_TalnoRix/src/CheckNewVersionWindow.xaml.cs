@@ -50,9 +50,7 @@ namespace TalnoRix
                 return;
             }
 
-            // Versions are compared as lowercase strings with culture ordering, not numerically,
-            // so "10.0" sorts before "9.0".
-            if (_curVersion.ToLower().CompareTo(_newVersion._versionName.ToLower()) < 0)
+            if (InstallProcess.CompareVersion(_curVersion, _newVersion._versionName) < 0)
             {
                 _bHasNewVersion = true;
                 Close();
@@ -102,7 +100,7 @@ namespace TalnoRix
                 return;
             }
 
-            if (_curVersion.ToLower().CompareTo(_newVersion._versionName.ToLower()) >= 0)
+            if (InstallProcess.CompareVersion(_curVersion, _newVersion._versionName) >= 0)
             {
                 _bHasNewVersion = false;
             }

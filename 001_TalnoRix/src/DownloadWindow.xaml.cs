@@ -94,16 +94,16 @@ namespace TalnoRix
                                 break;
                             }
 
-                            // Old versions are compared as ordinal-insensitive culture strings,
-                            // starting from an empty string that any name exceeds.
-                            if (String.Compare(iter._versionName, maxOldVersion) > 0)
+                            // Old versions are compared part by part, starting from an empty
+                            // string that any name exceeds.
+                            if (InstallProcess.CompareVersion(iter._versionName, maxOldVersion) > 0)
                             {
                                 maxOldVersion = iter._versionName;
                             }
 
                         }
 
-                        if (!hasNotFoundOldDll && String.Compare(Program._allInstallInfos[key].Item1._versionName, maxOldVersion) <= 0)
+                        if (!hasNotFoundOldDll && InstallProcess.CompareVersion(Program._allInstallInfos[key].Item1._versionName, maxOldVersion) <= 0)
                         {
                             delList.Add(key);
                         }

@@ -357,6 +357,28 @@ namespace TalnoRix
             return versionStr;
         }
 
+        /// <summary>
+        /// Compares versions part by part between the dots: numbers as numbers, so "10.0.0" is above
+        /// "9.0.0", other parts as lowercase text. Less than 0 when version1 is the older.
+        /// </summary>
+        public static int CompareVersion(string version1, string version2)
+        {
+            string[] parts1 = version1.ToLower().Split('.');
+            string[] parts2 = version2.ToLower().Split('.');
+            for (int i = 0; i < Math.Max(parts1.Length, parts2.Length); i++)
+            {
+                string part1 = i < parts1.Length ? parts1[i] : "";
+                string part2 = i < parts2.Length ? parts2[i] : "";
+                int number1, number2;
+                int result = int.TryParse(part1, out number1) && int.TryParse(part2, out number2) ? number1.CompareTo(number2) : String.Compare(part1, part2);
+                if (result != 0)
+                {
+                    return result;
+                }
+            }
+            return 0;
+        }
+
         public static string GetRootPathFromEntryDllPath(string entryDllPath)
         {
             DirectoryInfo dicInfo = Directory.GetParent(entryDllPath);
