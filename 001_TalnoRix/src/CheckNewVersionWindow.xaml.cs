@@ -47,6 +47,8 @@ namespace TalnoRix
 
             if(!retCheck)
             {
+                checkBtn.Visibility = Visibility.Visible;
+                this.busyBox.Visibility = Visibility.Hidden;
                 return;
             }
 
