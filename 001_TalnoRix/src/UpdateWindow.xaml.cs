@@ -24,8 +24,8 @@ namespace TalnoRix
             // Shows the notes of the first entry in _allInstallInfos; the charset meta tag is put
             // in front so the text displays correctly.
             content += Program._allInstallInfos.ElementAt(0).Value.Item1._applyContent;
-            byte[] utf8Bytes = Encoding.Default.GetBytes(content);
-            this.updateContent.NavigateToString(Encoding.Default.GetString(utf8Bytes));//浏览器方式
+            byte[] utf8Bytes = Encoding.UTF8.GetBytes(content);
+            this.updateContent.NavigateToString(Encoding.UTF8.GetString(utf8Bytes));//浏览器方式
         }
 
         private void updateBtn_Click(object sender, RoutedEventArgs e)
