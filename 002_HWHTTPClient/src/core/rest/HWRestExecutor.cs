@@ -270,8 +270,7 @@ namespace HWHTTPClient.core.rest
                     if (!restClientMap.ContainsKey(serverDomainName))
                     {
                         //该域名（或者URL）第一次使用，需要构建RestClient实例
-                        string fullDomain = serverDomainName;
-                        restClient = new RestClient(fullDomain);
+                        restClient = new RestClient(serverDomainName);
 
                         //设置cookie存储对象
                         restClient.CookieContainer = new CookieContainer();//线程不安全，如果是Web应用的话，这个地方是要加关键字的
