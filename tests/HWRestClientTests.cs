@@ -68,8 +68,9 @@ namespace Tests
             {
                 while (true)
                 {
-                    closer.AcceptTcpClient().Close();
+                    TcpClient accepted = closer.AcceptTcpClient();
                     Interlocked.Increment(ref connections);
+                    accepted.Close();
                 }
             }) { IsBackground = true }.Start();
             Stopwatch watch = Stopwatch.StartNew();
