@@ -17,7 +17,7 @@ namespace TalnoRix
         public static bool _bUserDefineInstall = false;
         /// <summary>
         /// The offline edition, built with -p:OfflineInstall=true, sets this, installs product 2
-        /// first and embeds the packages put in 001_TalnoRix/resource as BuildMaster(AEC).zip and
+        /// first and embeds the packages put in TalnoRix/resource as BuildMaster(AEC).zip and
         /// BuildMaster(MEP).zip.
         /// </summary>
 #if OFFLINE_INSTALL
