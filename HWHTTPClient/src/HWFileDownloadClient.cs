@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace HWHTTPClient
 {
     /// <summary>
-    /// Runs FileDownloader.DownWithRery off the caller's thread; a URL that is already downloading
+    /// Runs FileDownloader.DownWithRetry off the caller's thread; a URL that is already downloading
     /// gets the running task back instead of a second download.
     /// </summary>
     public class HWFileDownloadClient
@@ -20,14 +20,14 @@ namespace HWHTTPClient
         public Task<bool> DownAsync(FileBasicInfo fileBasicInfo, string localPath2SaveFile, IProgress<FileDownResult> progress, CancellationToken cancel)
         {
             var netPath = fileBasicInfo.FileUrl.Trim();
-            // The entry is added under the lock, so DownWithRery's finally, which takes the same
+            // The entry is added under the lock, so DownWithRetry's finally, which takes the same
             // lock, can't remove it before it is there.
             lock (locker)
             {
                 Task<bool> task;
                 if (!fileDownTaskMap.TryGetValue(netPath, out task))
                 {
-                    task = Task.Run(() => FileDownloader.DownWithRery(fileBasicInfo, localPath2SaveFile, progress, cancel));
+                    task = Task.Run(() => FileDownloader.DownWithRetry(fileBasicInfo, localPath2SaveFile, progress, cancel));
                     fileDownTaskMap[netPath] = task;
                 }
                 return task;

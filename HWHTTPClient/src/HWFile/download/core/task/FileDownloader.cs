@@ -30,17 +30,17 @@ namespace HWFile.download.core.task
     /// <summary>
     /// 100 seconds, applied to HttpWebRequest.Timeout only.
     /// </summary>
-    public const int timeout4Reqeust = 1000 * 100;
+    public const int timeout4Request = 1000 * 100;
     /// <summary>
     /// Returns false when every attempt asked for a retry or an exception escaped, and true when
     /// Down chose to stop. In every case the trimmed FileUrl is removed from
     /// HWFileDownloadClient.fileDownTaskMap.
     /// </summary>
-    public static bool DownWithRery(FileBasicInfo fileBasicInfo, string localPath2SaveFile, IProgress<FileDownResult> progress, CancellationToken cancel)
+    public static bool DownWithRetry(FileBasicInfo fileBasicInfo, string localPath2SaveFile, IProgress<FileDownResult> progress, CancellationToken cancel)
     {
         try
         {
-            bool flag = false;
+            bool isFinishDown = false;
             bool isLastTimes4Retry = false;
             bool disableRangeSetting = false;
             bool isRightFingerprint = false;
@@ -56,7 +56,7 @@ namespace HWFile.download.core.task
                     isLastTimes4Retry = false;
                 }
 
-                if ((flag = Down(fileBasicInfo, localPath2SaveFile, progress, cancel, isLastTimes4Retry, out isRightFingerprint, disableRangeSetting)))
+                if ((isFinishDown = Down(fileBasicInfo, localPath2SaveFile, progress, cancel, isLastTimes4Retry, out isRightFingerprint, disableRangeSetting)))
                 {
                     break;
                 }
@@ -82,12 +82,12 @@ namespace HWFile.download.core.task
                 System.Threading.Thread.Sleep(startTimes4Down * 1000);
             }
 
-            if (!flag)
+            if (!isFinishDown)
             {
                 log.Error("重试了" + maxRetryTimes_downNetException + "次还是失败了，不再进行重试。" + "当前线程ID为：" + Thread.CurrentThread.ManagedThreadId);
             }
             log.Info("下载结束，没有发生异常！");
-            return flag;
+            return isFinishDown;
         }
         catch (Exception e)
         {
@@ -143,7 +143,7 @@ namespace HWFile.download.core.task
         //组装一下本地路径
         localPath2SaveFile = Path.GetFullPath(localPath2SaveFile);
         log.Debug("开始执行下载任务:" + fileBasicInfo.Filename + " 当前的线程ID为：" + Thread.CurrentThread.ManagedThreadId);
-        String remoteFileFingerPrint = null;//文件整体的qiniuEtag
+        String localFileFingerPrint = null;//文件整体的qiniuEtag
         bool isFinishDown = true;//标示个下载过程是不是正常的下载完成
         FileDownResult fileDownResult = new FileDownResult();
         fileDownResult.fileBasicInfo = fileBasicInfo;
@@ -162,8 +162,8 @@ namespace HWFile.download.core.task
                 // and either returned as finished or deleted and restarted from zero.
                 if (localFile.Length == fileBasicInfo.FileSize) //本地的大小和服务的保持一致
                 {
-                    remoteFileFingerPrint = QETag.calcETag(localPath2SaveFile);
-                    if (fileBasicInfo.FileHash.Equals(remoteFileFingerPrint))
+                    localFileFingerPrint = QETag.calcETag(localPath2SaveFile);
+                    if (fileBasicInfo.FileHash.Equals(localFileFingerPrint))
                     {
                         log.Info("文件存在，且已经是完整下载好了的文件，则直接触发完成下载事件,下载方法直接返回，不再继续执行。");
                         fileDownResult.fileSize4HasDownloaded = fileBasicInfo.FileSize;
@@ -223,7 +223,7 @@ namespace HWFile.download.core.task
 			req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 			req.Accept = "*/*";
 			req.UserAgent = "hwclient";
-            req.Timeout = timeout4Reqeust;
+            req.Timeout = timeout4Request;
             log.Info("****显示给Timeout赋值之后的值为：" + req.Timeout);
             log.Info("****未显示给ReadWriteTimeout赋值之前的值为：" + req.ReadWriteTimeout);
             if (disableRangeSetting)
@@ -276,9 +276,9 @@ namespace HWFile.download.core.task
 
             //服务器返回流数据之后--看下载回来的文件是不是正确
             //校验客户端下载回来的文件和存储在服务端的file在内容大小和内容上是否保持一致，能够说明--接收的文件是正确的。
-            remoteFileFingerPrint = QETag.calcETag(localPath2SaveFile);
-            log.Debug(fileBasicInfo.Filename + "文件下载完成，qetag为：" + remoteFileFingerPrint);
-            if (remoteFileFingerPrint.Equals(fileBasicInfo.FileHash))
+            localFileFingerPrint = QETag.calcETag(localPath2SaveFile);
+            log.Debug(fileBasicInfo.Filename + "文件下载完成，qetag为：" + localFileFingerPrint);
+            if (localFileFingerPrint.Equals(fileBasicInfo.FileHash))
             {
                 //当服务器返回数据完成之后的进度汇报，表示下载进度了了
                fileDownResult.fileSize4HasDownloaded
@@ -332,7 +332,7 @@ namespace HWFile.download.core.task
                 progress.Report(Snapshot(fileDownResult));
             }
             log.Info("您取消了下载！");
-            // Returning true stops DownWithRery from retrying after a cancel.
+            // Returning true stops DownWithRetry from retrying after a cancel.
             isFinishDown = true;//用户手动停止下载
             return isFinishDown;
         }
