@@ -21,9 +21,8 @@ namespace HWHTTPClient
             request.Method = Method.GET;
             // Defaults used whenever no NetParam is given: 10000 for both the request and the
             // response timeout, and a retry count of 2.
-            T respo = HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
-            return respo;
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public T ExecuteGet4Json<T>(String serverDomainName, String resource4URI, NetParam netParam, params Placeholder[] placeholders4URI) where T : new()
@@ -33,8 +32,8 @@ namespace HWHTTPClient
             // A null netParam falls back to the same 10000/10000/2 defaults as the overload
             // without it, so callers may pass null safely.
             if (null == netParam)
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
             else
                 return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, netParam.requestTimeout, netParam.responseTimeout, netParam.requestRetryTimes);
         }
@@ -43,14 +42,12 @@ namespace HWHTTPClient
         {
             // Task.Run keeps the caller's thread free but still occupies a pool thread for the
             // whole blocking send, retries included.
-            T respo = await Task.Run<T>(() => ExecuteGet4Json<T>(serverDomainName, resource4URI, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecuteGet4Json<T>(serverDomainName, resource4URI, placeholders4URI));
         }
 
         public async Task<T> ExecuteGet4JsonAsync<T>(String serverDomainName, String resource4URI, NetParam netParam, params Placeholder[] placeholders4URI) where T : new()
         {
-            T respo = await Task.Run<T>(() => ExecuteGet4Json<T>(serverDomainName, resource4URI, netParam, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecuteGet4Json<T>(serverDomainName, resource4URI, netParam, placeholders4URI));
         }
         #endregion
 
@@ -61,15 +58,13 @@ namespace HWHTTPClient
         {
             RestRequest request = HWRestExecutor.initRestRequest(resource4URI, placeholders4URI);
             request.Method = Method.DELETE;
-            T respo = HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
-            return respo;
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public async Task<T> ExecuteDelete4JsonAsync<T>(String serverDomainName, String resource4URI, params Placeholder[] placeholders4URI) where T : new()
         {
-            T respo = await Task.Run<T>(() => ExecuteDelete4Json<T>(serverDomainName, resource4URI, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecuteDelete4Json<T>(serverDomainName, resource4URI, placeholders4URI));
         }
         #endregion
 
@@ -83,9 +78,8 @@ namespace HWHTTPClient
             // The body object is serialized to JSON by RestSharp and the content type is set for
             // it; this must follow initRestRequest, which creates the request.
             request.AddJsonBody(obj4RequestBody);
-            T respo = HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
-            return respo;
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public T ExecutePost4Json<T>(String serverDomainName, Object obj4RequestBody, String resource4URI, NetParam netParam, params Placeholder[] placeholders4URI) where T : new()
@@ -95,22 +89,20 @@ namespace HWHTTPClient
             request.AddJsonBody(obj4RequestBody);
             // Same null fallback as the GET overload with NetParam.
             if (null == netParam)
-                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
+                return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
             else
                 return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, netParam.requestTimeout, netParam.responseTimeout, netParam.requestRetryTimes);
         }
 
         public async Task<T> ExecutePost4JsonAsync<T>(String serverDomainName, Object obj4RequestBody, String resource4URI, params Placeholder[] placeholders4URI) where T : new()
         {
-            T respo = await Task.Run<T>(() => ExecutePost4Json<T>(serverDomainName, obj4RequestBody, resource4URI, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecutePost4Json<T>(serverDomainName, obj4RequestBody, resource4URI, placeholders4URI));
         }
 
         public async Task<T> ExecutePost4JsonAsync<T>(String serverDomainName, Object obj4RequestBody, String resource4URI, NetParam netParam, params Placeholder[] placeholders4URI) where T : new()
         {
-            T respo = await Task.Run<T>(() => ExecutePost4Json<T>(serverDomainName, obj4RequestBody, resource4URI, netParam, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecutePost4Json<T>(serverDomainName, obj4RequestBody, resource4URI, netParam, placeholders4URI));
         }
 
         #endregion
@@ -125,15 +117,13 @@ namespace HWHTTPClient
             // Like POST, the body is added after the method is set; both must happen before the
             // call to ExecuteWithRetry.
             request.AddJsonBody(obj4RequestBody);
-            T respo = HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
-            return respo;
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public async Task<T> ExecutePut4JsonAsync<T>(String serverDomainName, Object obj4RequestBody, String resource4URI, params Placeholder[] placeholders4URI) where T : new()
         {
-            T respo = await Task.Run<T>(() => ExecutePut4Json<T>(serverDomainName, obj4RequestBody, resource4URI, placeholders4URI));
-            return respo;
+            return await Task.Run<T>(() => ExecutePut4Json<T>(serverDomainName, obj4RequestBody, resource4URI, placeholders4URI));
         }
         #endregion
 
@@ -143,15 +133,13 @@ namespace HWHTTPClient
         /// </summary>
         public T Execute<T>(String serverDomainName, RestRequest request) where T : new()
         {
-            T respo = HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, 10000, 10000,
-                                                            2);
-            return respo;
+            return HWRestExecutor.ExecuteWithRetry<T>(serverDomainName, request, HWRestExecutor.REQUEST_TIMEOUT, HWRestExecutor.RESPONSE_TIMEOUT,
+                                                            HWRestExecutor.REQUEST_RETRY_TIME);
         }
 
         public async Task<T> ExecuteAsync<T>(String serverDomainName, RestRequest request) where T : new()
         {
-            T respo = await Task.Run<T>(() => Execute<T>(serverDomainName, request));
-            return respo;
+            return await Task.Run<T>(() => Execute<T>(serverDomainName, request));
         }
 
         /// <summary>

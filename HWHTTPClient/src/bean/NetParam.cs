@@ -1,3 +1,5 @@
+using HWHTTPClient.core.rest;
+
 namespace HWHTTPClient.bean
 {
     public class NetParam
@@ -8,9 +10,9 @@ namespace HWHTTPClient.bean
         /// </summary>
         public NetParam()
         {
-            requestTimeout = 10000;
-            responseTimeout = 10000;
-            requestRetryTimes = 2;
+            requestTimeout = HWRestExecutor.REQUEST_TIMEOUT;
+            responseTimeout = HWRestExecutor.RESPONSE_TIMEOUT;
+            requestRetryTimes = HWRestExecutor.REQUEST_RETRY_TIME;
         }
 
         //请求超时

@@ -22,8 +22,8 @@ namespace HWHTTPClient.core.rest
         private static ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);   //日志管理器
         //默认请求超时时间和读取超时时间都是10秒，重试2次
         private const String DEFAULT_DATE_PARAMETER_FORMAT = "yyyy-MM-dd HH:mm:ss";
-        private const int REQUEST_TIMEOUT = 10000;
-        private const int RESPONSE_TIMEOUT = 10000;//这个是读取响应的数据流的超时
+        public const int REQUEST_TIMEOUT = 10000;
+        public const int RESPONSE_TIMEOUT = 10000;//这个是读取响应的数据流的超时
         public const int REQUEST_RETRY_TIME = 2;
         /**
          * 发送REST请求
@@ -107,16 +107,12 @@ namespace HWHTTPClient.core.rest
                         }
                         finally
                         {
-							DateTime end1 = DateTime.Now;
-							TimeSpan span1 = end1 - start;
-							log.Info("【" + request.Resource + "】" + "请求失败，耗时【" + span1.TotalMilliseconds + "】毫秒，待重试。");
+							log.Info("【" + request.Resource + "】" + "请求失败，耗时【" + (DateTime.Now - start).TotalMilliseconds + "】毫秒，待重试。");
                         }
                     }
                     else 
                     {
-						DateTime end0 = DateTime.Now;
-						TimeSpan span0 = end0 - start;
-						log.Info("【" + request.Resource + "】" + "请求成功，耗时【" + span0.TotalMilliseconds + "】毫秒。");
+						log.Info("【" + request.Resource + "】" + "请求成功，耗时【" + (DateTime.Now - start).TotalMilliseconds + "】毫秒。");
                         isSuccess = true;
                         break;//当前执行成功，退出
                     }
@@ -125,24 +121,18 @@ namespace HWHTTPClient.core.rest
                 {
                     if (i == requestRetryTimes)//尝试了次数
 					{
-						DateTime end1 = DateTime.Now;
-						TimeSpan span1 = end1 - start;
-						log.Info("【" + request.Resource + "】" + "请求彻底失败，耗时【" + span1.TotalMilliseconds + "】毫秒，不再重试。");
+						log.Info("【" + request.Resource + "】" + "请求彻底失败，耗时【" + (DateTime.Now - start).TotalMilliseconds + "】毫秒，不再重试。");
 						log.Error("【" + request.Resource + "】" + "无法连接到网络，请检查！");
 						return default(T);
                     }
                     else
                     {
-						DateTime end1 = DateTime.Now;
-						TimeSpan span1 = end1 - start;
-						log.Info("【" + request.Resource + "】" + "请求失败，耗时【" + span1.TotalMilliseconds + "】毫秒，等待【"+(i+1)*1000+"】毫秒后重试。");
+						log.Info("【" + request.Resource + "】" + "请求失败，耗时【" + (DateTime.Now - start).TotalMilliseconds + "】毫秒，等待【"+(i+1)*1000+"】毫秒后重试。");
                         System.Threading.Thread.Sleep((i+1) * 1000);//客户端等待后重试
                     }
                 }
             }
-			DateTime end = DateTime.Now;
-			TimeSpan span = end - start;
-			log.Info("【" + request.Resource + "】" + "请求结束，耗时【" + span.TotalMilliseconds + "】毫秒");
+			log.Info("【" + request.Resource + "】" + "请求结束，耗时【" + (DateTime.Now - start).TotalMilliseconds + "】毫秒");
             return response.Data;
         }
 
@@ -200,18 +190,18 @@ namespace HWHTTPClient.core.rest
                     throw new Exception("参数设置错误：不允许给URI资源参数resource4URI中不包含标识为{" + pkv.name + "}的占位符赋值！");
                 }
             }
-            int auzCount = placeholderError4URI.Count();//集合中没赋值的占位符的个数
-            if (auzCount > 0)
+            int unassignedCount = placeholderError4URI.Count();//集合中没赋值的占位符的个数
+            if (unassignedCount > 0)
             {
                 StringBuilder sb = new StringBuilder();
                 int s = 0;
-                foreach (String placeholde in placeholderError4URI)
+                foreach (String placeholder in placeholderError4URI)
                 {
                     sb.Append("{");
-                    sb.Append(placeholde);
+                    sb.Append(placeholder);
                     sb.Append("}");
                     s++;
-                    if (s != auzCount)
+                    if (s != unassignedCount)
                     {
                         sb.Append(",");
                     }
