@@ -15,7 +15,7 @@ namespace HWHTTPClient.Log4Net
     /// </summary>
     public class MyLog4Net
     {
-        private static string _appRootDir = HWCommonTool.PathTool.HWPathUtility.GetRootPath();
+        private static string _appRootDir = HWPathUtility.GetRootPath();
         private static string _logDir = null;
         private static string _confDir = null;
 
@@ -61,7 +61,6 @@ namespace HWHTTPClient.Log4Net
 
             //配置目录
             _confDir = HWPathUtility.GetConfigDirectory();
-            Directory.Exists(_confDir);
         }
     }
 }

@@ -14,8 +14,7 @@ namespace HWHTTPClient.common
 
         public static string Serialize(object o)
         {
-            string json = JsonConvert.SerializeObject(o);
-            return json;
+            return JsonConvert.SerializeObject(o);
         }
     }
 }

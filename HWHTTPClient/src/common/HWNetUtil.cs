@@ -14,8 +14,7 @@ namespace HWHTTPClient.common
 		{
 			// Only the return value is used, and the connection flags are discarded.
 			int i = 0;
-			bool ret = HWNetUtil.InternetGetConnectedState(out i, 0);
-			return ret;
+			return HWNetUtil.InternetGetConnectedState(out i, 0);
 		}
 
 		/**

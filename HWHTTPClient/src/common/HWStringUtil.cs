@@ -14,13 +14,10 @@ namespace HWHTTPClient.common
             String splitPattern = "\\" + startPattern4Placeholder + ".*?" + "\\" + endPattern4Placeholder;
             Regex r = new Regex(splitPattern);
             MatchCollection mc = r.Matches(text);
-            int groupCount = mc.Count;
             ISet<String> set = new HashSet<String>();
-            String tempStr = null;
             foreach (Match m in mc)
             {
-                tempStr = m.Value.Trim(startPattern4Placeholder, endPattern4Placeholder);
-                set.Add(tempStr);
+                set.Add(m.Value.Trim(startPattern4Placeholder, endPattern4Placeholder));
             }
             return set;
         }

@@ -42,21 +42,21 @@ namespace HWHTTPClient.common
                 return "";
             }
             string qiniuEtag = "";
-            System.IO.FileStream it = null;
+            System.IO.FileStream fileStream = null;
             try
             {
-                it = System.IO.File.OpenRead(filePath);
-                long fileLength = it.Length;
+                fileStream = System.IO.File.OpenRead(filePath);
+                long fileLength = fileStream.Length;
                 if (fileLength <= QETag.CHUNK_SIZE)
                 {
                     Byte[] fileData = new byte[fileLength];
-                    it.Read(fileData, 0, (int)fileLength);
+                    fileStream.Read(fileData, 0, (int)fileLength);
                     byte[] sha1result = QETag.sha1(fileData);
-                    int ssl = sha1result.Length;
+                    int sha1Length = sha1result.Length;
                     // One leading byte plus the 20-byte SHA-1 makes 21 bytes, which Base64-encodes
                     // to exactly 28 characters with no padding.
-                    byte[] sha1result21 = new byte[ssl + 1];
-                    System.Array.Copy(sha1result, 0, sha1result21, 1, ssl);
+                    byte[] sha1result21 = new byte[sha1Length + 1];
+                    System.Array.Copy(sha1result, 0, sha1result21, 1, sha1Length);
                     /* The code below assumes that URL_SAFE_BASE64_BYTE[0] has a value just greater than 20 and less than 128. */
                     sha1result21[0] = 22; /* 0x16 */
                     qiniuEtag = QETag.urlSafeBase64Encode(sha1result21);
@@ -74,7 +74,7 @@ namespace HWHTTPClient.common
                     for (int i = 0; i < count; i++)
                     {
                         Byte[] chunk = new byte[QETag.CHUNK_SIZE];
-                        int bc = it.Read(chunk, 0, QETag.CHUNK_SIZE);
+                        int bc = fileStream.Read(chunk, 0, QETag.CHUNK_SIZE);
                         byte[] chunk2Bytes = new byte[bc];
                         System.Array.Copy(chunk, 0, chunk2Bytes, 0, bc);
                         // Block hashes are concatenated in file order, and the tag is the SHA-1 of
@@ -86,22 +86,22 @@ namespace HWHTTPClient.common
                         sha1All = sha1All2;
                     }
                     byte[] sha1resultBig = QETag.sha1(sha1All);
-                    byte[] sha1resultBig25 = new byte[sha1resultBig.Length + 1];
-                    System.Array.Copy(sha1resultBig, 0, sha1resultBig25, 1, sha1resultBig.Length);
+                    byte[] sha1resultBig21 = new byte[sha1resultBig.Length + 1];
+                    System.Array.Copy(sha1resultBig, 0, sha1resultBig21, 1, sha1resultBig.Length);
                     /* The code below assumes that URL_SAFE_BASE64_BYTE[0] has a value just greater than 20 and less than 128. */
-                    sha1resultBig25[0] = 150; // 0x96
-                    qiniuEtag = QETag.urlSafeBase64Encode(sha1resultBig25);
+                    sha1resultBig21[0] = 150; // 0x96
+                    qiniuEtag = QETag.urlSafeBase64Encode(sha1resultBig21);
                 }
                 // Nulling it after Close stops the finally block from closing the stream a second
                 // time.
-                it.Close();
-                it = null;
+                fileStream.Close();
+                fileStream = null;
             }
             finally
             {
-                if (it != null)
+                if (fileStream != null)
                 {
-                    it.Close();
+                    fileStream.Close();
                 }
             }
             

@@ -37,14 +37,14 @@ namespace HWHTTPClient.core.upload
             fileUploadResult.message = "准备上传...";
 
 
-            Settings setttings = new Settings(4 * 1024 * 1024, 3);
-            setttings.TryTimes = 3;//重试次数
+            Settings settings = new Settings(4 * 1024 * 1024, 3);
+            settings.TryTimes = 3;//重试次数
 
             ResumablePutExtra putExtra = new ResumablePutExtra();
             putExtra.Notify += new EventHandler<PutNotifyEvent>(showNotify);
             putExtra.NotifyErr += new EventHandler<PutNotifyErrorEvent>(showNotifyErr);
 
-            ResumablePut ru = new ResumablePut(setttings, putExtra);
+            ResumablePut ru = new ResumablePut(settings, putExtra);
             ru.Progress += new Action<float>(p =>
                 {
                     log.Debug("当前进度:" + p * 100 + "%");
@@ -79,13 +79,13 @@ namespace HWHTTPClient.core.upload
                     }
                 });
 
-            bool requestISConnected = false;
+            bool isConnected = false;
             // Three network checks are made. Failures sleep 1 s, 2 s and 3 s, and the last sleep
             // comes before giving up.
             for (int o = 1; o < (maxRetryTimes_request + 1); o++)
             {
-                requestISConnected = HWNetUtil.isConnected();
-                if (requestISConnected)
+                isConnected = HWNetUtil.isConnected();
+                if (isConnected)
                 {
                     log.Debug("第" + o + "次检查网络连接成功了，开始下载。");
                     break;
@@ -98,7 +98,7 @@ namespace HWHTTPClient.core.upload
 
             // When offline, PutFile is never called. The result is reported as finished with
             // callRet still null.
-            if (!requestISConnected)
+            if (!isConnected)
             {
                 log.Error("尝试了指定次数后还是不成功，提示用户网络错误！");
                 fileUploadResult.isFinished = true;
