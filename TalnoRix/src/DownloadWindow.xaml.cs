@@ -180,7 +180,7 @@ namespace TalnoRix
         /// </summary>
         public void DownloadProgress(Int64 downloadSize, Int64 downloadTotalSize)
         {
-            double per = (double)downloadSize / (double)downloadTotalSize;
+            double per = (double)downloadSize / downloadTotalSize;
             double realWidth=  DownloadWindow.ProgressWidth * per;
             this.rectProcess.Width= realWidth;
 

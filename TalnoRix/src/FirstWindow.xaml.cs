@@ -106,9 +106,8 @@ namespace TalnoRix
             {
                 Process.Start("http://www.vendor.example/static/UserAgreement.html");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
               
         }

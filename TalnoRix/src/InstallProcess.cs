@@ -39,7 +39,7 @@ namespace TalnoRix
 
         #region PreParam
         [DllImport("wininet.dll")]
-        public static extern bool InternetGetConnectedState(out int conState, int reder);
+        public static extern bool InternetGetConnectedState(out int conState, int reserved);
 
         public static bool IsInternetConnected()
         {
@@ -92,8 +92,7 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strErrMsg = ex.Message;
-                    DebugLog.WriteExceptionLog("update error: updateProductId" + strErrMsg);
+                    DebugLog.WriteExceptionLog("update error: updateProductId" + ex.Message);
                     return InstallProcess.ExeType.eOther;
                 }
 
@@ -479,12 +478,11 @@ namespace TalnoRix
             SoftPublishVersionInfo resultInfo = null;
             try
             {
-                SoftPublishVersionRestProxy proxy = new TalnoRix.api.rest.SoftPublishVersionRestProxy();
+                SoftPublishVersionRestProxy proxy = new SoftPublishVersionRestProxy();
                 resultInfo = proxy.GetSoftPublishVersion(iProductId, requestVersion, "64", Program._loginUserId);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return false;
             }
             // Any empty required field or a file size below 1 rejects the offer. The file hash is
@@ -505,18 +503,16 @@ namespace TalnoRix
             {
                 newVersion._minRevitVersion = int.Parse(resultInfo.lowestRevitVersion2Support);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return false;
             }
             try
             {
                 newVersion._maxRevitVersion = int.Parse(resultInfo.highestRevitVersion2Support);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return false;
             }
             newVersion._applyFileKey = resultInfo.fileKey;
@@ -554,16 +550,15 @@ namespace TalnoRix
         {
             try
             {
-                SoftPublishVersionRestProxy proxy = new TalnoRix.api.rest.SoftPublishVersionRestProxy();
+                SoftPublishVersionRestProxy proxy = new SoftPublishVersionRestProxy();
                 bool bRet = proxy.applyDownloadURL4SoftPublishVersion(newVersion._applyFileKey, out newVersion._applyVersionUrl);
                 if ((bRet == false) || (newVersion._applyVersionUrl == ""))
                 {
                     return false;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return false;
             }
 
@@ -647,7 +642,6 @@ namespace TalnoRix
         /// </summary>
         public static bool InstallVersions(string destPathDic, Dictionary<int, Tuple<NewVersionInfo, List<OldVersionInfo>>> allInstallInfos, bool bDeleteOldVersion = true)
         {
-            int iIndex = 0;
             foreach (var keyInfo in allInstallInfos)
             {
                 //1. 删除旧版本
@@ -662,7 +656,6 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
@@ -679,7 +672,6 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
 
                     continue;
@@ -699,7 +691,6 @@ namespace TalnoRix
                 }
                 catch (System.Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
@@ -715,7 +706,6 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
@@ -725,7 +715,6 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
@@ -735,7 +724,6 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
@@ -749,11 +737,9 @@ namespace TalnoRix
                 }
                 catch (Exception ex)
                 {
-                    string strMsg = ex.Message;
                     DebugLog.WriteExceptionLog(ex.Message);
                 }
 
-                iIndex++;
             }
 
             return true;
@@ -1077,9 +1063,8 @@ namespace TalnoRix
                             {
                                 File.Delete(fileInfo.FullName);
                             }
-                            catch (System.Exception ex)
+                            catch (System.Exception)
                             {
-                                string strMsg = ex.Message;
                                 System.Windows.MessageBox.Show("请以管理员身份，手动删除文件：\r\n" + fileInfo.FullName);
                             }
                         }
@@ -1112,9 +1097,8 @@ namespace TalnoRix
                         {
                             File.Delete(fileInfo.FullName);
                         }
-                        catch (System.Exception ex)
+                        catch (System.Exception)
                         {
-                            string strMsg = ex.Message;
                             System.Windows.MessageBox.Show("请以管理员身份，手动删除文件：\r\n" + fileInfo.FullName);
                         }
                     }
@@ -1215,8 +1199,8 @@ namespace TalnoRix
                 string itemAddinsDicYear = Path.GetFileName(verDic);
                 if (dicValideAssemblyIndexByYear.ContainsKey(itemAddinsDicYear))
                 {
-                    string strIitemValidDllPath = dicValideAssemblyIndexByYear[itemAddinsDicYear];
-                    if (strIitemValidDllPath == "")
+                    string strItemValidDllPath = dicValideAssemblyIndexByYear[itemAddinsDicYear];
+                    if (strItemValidDllPath == "")
                     {
                         continue;
                     }
@@ -1226,7 +1210,7 @@ namespace TalnoRix
                     // copy under each year folder has its Assembly node rewritten to an absolute
                     // dll path, and a copy whose node cannot be set is deleted again.
                     File.Copy(strAddinFile, curAddinFile, true);
-                    bool bRet = SetAddInAttrValue(curAddinFile, "Assembly", strIitemValidDllPath);
+                    bool bRet = SetAddInAttrValue(curAddinFile, "Assembly", strItemValidDllPath);
                     if (!bRet)
                     {
                         File.Delete(curAddinFile);
@@ -1429,9 +1413,8 @@ namespace TalnoRix
             {
                 xmlDoc.Load(fileFullName);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return "";
             }
 
@@ -1459,9 +1442,8 @@ namespace TalnoRix
             {
                 xmlDoc.Load(fileFullName);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strMsg = ex.Message;
                 return false;
             }
 

@@ -201,9 +201,8 @@ namespace TalnoRix
                 // If Tag is missing or not a number the id stays 0.
                 iProductId = int.Parse((String)product2.Tag);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                string test = ex.Message;
             }
 
             // _checkFalseProductIds holds each unchecked id at most once; checking removes it,
@@ -231,19 +230,18 @@ namespace TalnoRix
         /// <param name="e"></param>
         private void Product3_Click(object sender, RoutedEventArgs e)
         {
-            CheckBox product2 = (CheckBox)sender;
+            CheckBox product3 = (CheckBox)sender;
 
             int iProductId = 0;
             try
             {
-                iProductId = int.Parse((String)product2.Tag);
+                iProductId = int.Parse((String)product3.Tag);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
-                string test = ex.Message;
             }
 
-            if (product2.IsChecked == true)
+            if (product3.IsChecked == true)
             {
                 if (this._checkFalseProductIds.Contains(iProductId))
                 {

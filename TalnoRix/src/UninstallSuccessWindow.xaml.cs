@@ -26,9 +26,8 @@ namespace TalnoRix
                 Process.Start("http://www.product-site.example/static/zkds.html");
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test = ex.Message;
             }
         }
 
@@ -39,9 +38,8 @@ namespace TalnoRix
                 Process.Start("http://www.product-site.example/static/fmds.html");
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test = ex.Message;
             }
         }
 
@@ -52,9 +50,8 @@ namespace TalnoRix
                 Process.Start("http://www.product-site.example/static/fmdsJd.html");
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string test = ex.Message;
             }
         }
 

@@ -64,7 +64,7 @@ namespace TalnoRix
                 return;
             }
 
-            string strAddinPath = InstallProcess.ValidProductInfo[this._uninstallProductId].Item2;
+            string strAddinId = InstallProcess.ValidProductInfo[this._uninstallProductId].Item2;
             string strInstallLocationPath = "";
 
             //本机注册表存储的安装路径
@@ -93,50 +93,45 @@ namespace TalnoRix
                         Directory.Delete(strInstallLocationPath, true);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string str = ex.Message;
                 }
             }
 
             // Each cleanup step below is wrapped on its own, so a failure in one does not stop the
             // rest and the window still reports success.
-            if (!string.IsNullOrEmpty(strAddinPath))
+            if (!string.IsNullOrEmpty(strAddinId))
             {
                 try
                 {
                     // Receives an empty folder path when the ini file or its entry is missing.
-                    InstallProcess.DeleteOldAddin(strAddinPath, strInstallLocationPath);
+                    InstallProcess.DeleteOldAddin(strAddinId, strInstallLocationPath);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string str = ex.Message;
                 }
             }
             try
             {
                 InstallProcess.DeleteProgramMenu(this._uninstallProductId);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
 
             try
             {
                 InstallProcess.DeleteDesktopShortCut(this._uninstallProductId);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
             try
             {
                 InstallProcess.DeleteRegistryInfo(this._uninstallProductId);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
             DialogResult = true;
             this.Close();

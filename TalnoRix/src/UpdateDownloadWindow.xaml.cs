@@ -21,7 +21,7 @@ namespace TalnoRix
         {  
             // Starts the download for the versions picked out by Program.GetNewVersionInfos;
             // progress comes back through DownloadProgress.
-            InstallProcess.DownloadFiles(Program.GetNewVersionInfos(),new Action<long,long>(DownloadProgress));
+            InstallProcess.DownloadFiles(Program.GetNewVersionInfos(), DownloadProgress);
         }
 
         //下载进度显示回调函数
@@ -29,7 +29,7 @@ namespace TalnoRix
         {
             // For example 30 of 120 bytes gives 0.25, a 100-pixel bar and "25/100". A total of 0
             // gives NaN or infinity.
-            double fThisDownloadRate = (double)downloadSize / (double)downloadTotalSize;
+            double fThisDownloadRate = (double)downloadSize / downloadTotalSize;
             //当前进度条的长度
             double fProcessWidth = ProgressWidth * fThisDownloadRate;
             rectProcess.Width = fProcessWidth;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using TalnoRix.Update;
@@ -24,8 +23,7 @@ namespace TalnoRix
             // Shows the notes of the first entry in _allInstallInfos; the charset meta tag is put
             // in front so the text displays correctly.
             content += Program._allInstallInfos.ElementAt(0).Value.Item1._applyContent;
-            byte[] utf8Bytes = Encoding.UTF8.GetBytes(content);
-            this.updateContent.NavigateToString(Encoding.UTF8.GetString(utf8Bytes));//浏览器方式
+            this.updateContent.NavigateToString(content);//浏览器方式
         }
 
         private void updateBtn_Click(object sender, RoutedEventArgs e)

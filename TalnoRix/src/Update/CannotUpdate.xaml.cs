@@ -24,9 +24,8 @@ namespace TalnoRix.Update
             {
                 Process.Start("http://www.vendor.example/static/buy.html");
             }
-            catch(Exception ex)
+            catch(Exception)
             {
-                string str = ex.Message;
             }
 
             this.Close();

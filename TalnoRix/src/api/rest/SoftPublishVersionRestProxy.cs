@@ -56,13 +56,12 @@ namespace TalnoRix.api.rest
             string requestUrl = "/common/softPublishVersion/{productId}/{version2Get}/{winPlatform2Get}/{userId}";
 
             Placeholder placeholderProductId = new Placeholder { name = "productId", value = "" + productId };
-            Placeholder placeholdeVersion2Get = new Placeholder { name = "version2Get", value = version2Get };
-            Placeholder placeholdWinPlatform2Get = new Placeholder { name = "winPlatform2Get", value = winPlatform2Get };
+            Placeholder placeholderVersion2Get = new Placeholder { name = "version2Get", value = version2Get };
+            Placeholder placeholderWinPlatform2Get = new Placeholder { name = "winPlatform2Get", value = winPlatform2Get };
             Placeholder placeholderUserId = new Placeholder { name = "userId", value = userId };
-            Placeholder [] placeholders = {placeholderProductId, placeholdeVersion2Get,  placeholdWinPlatform2Get, placeholderUserId };
+            Placeholder [] placeholders = {placeholderProductId, placeholderVersion2Get,  placeholderWinPlatform2Get, placeholderUserId };
 
-            SoftPublishVersionInfo softInfo = HWRestClient.getInstance().ExecuteGet4Json<SoftPublishVersionInfo>(_serverDomainName, requestUrl, placeholders);
-            return softInfo;
+            return HWRestClient.getInstance().ExecuteGet4Json<SoftPublishVersionInfo>(_serverDomainName, requestUrl, placeholders);
         }
 
         /// <summary>
